@@ -199,8 +199,6 @@ public sealed class ZRoutedRpc
     /// <summary>The next message delivered (of that method, when one is named) is dropped.</summary>
     public void Lose(string method) { lose = method; }
 
-    public bool Idle { get { return queue.Count == 0; } }
-
     /// <summary>Delivers the calls queued before this frame; their answers wait for the next.</summary>
     public void Deliver()
     {

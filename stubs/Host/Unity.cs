@@ -32,7 +32,6 @@ namespace UnityEngine
         {
             return "(" + string.Join(", ", new[] { x, y, z }.Select(v => v.ToString(format, CultureInfo.InvariantCulture))) + ")";
         }
-        public override string ToString() { return ToString("F2"); }
     }
 
     public struct Color
@@ -41,10 +40,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1) { }
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color operator *(Color c, float f) { return new Color(c.r * f, c.g * f, c.b * f, c.a * f); }
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F2}, {1:F2}, {2:F2}, {3:F2})", r, g, b, a);
-        }
     }
 
     public struct Bounds
@@ -250,17 +245,13 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        /// <summary>The stand-in has the built-in shaders only.</summary>
-        public static Shader Find(string name)
-        {
-            return name.StartsWith("Sprites/") || name.StartsWith("Standard") ? new Shader { name = name } : null;
-        }
+        /// <summary>The stand-in has the built-in sprite shaders only.</summary>
+        public static Shader Find(string name) { return name.StartsWith("Sprites/") ? new Shader { name = name } : null; }
     }
 
     public sealed class Material : Object
     {
-        public readonly Shader shader;
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { name = shader.name; }
     }
 
     /// <summary>IMGUI's way to end a GUI pass early; the engine absorbs it.</summary>
