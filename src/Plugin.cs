@@ -126,10 +126,7 @@ namespace HearthShare
             return false;
         }
 
-        void Send<T>(string rpc, T value)
-        {
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), rpc, Codec.Json(value));
-        }
+        void Send<T>(string rpc, T value) { Reply(ZRoutedRpc.instance.GetServerPeerID(), rpc, value); }
 
         void Reply<T>(long peer, string rpc, T value) { ZRoutedRpc.instance.InvokeRoutedRPC(peer, rpc, Codec.Json(value)); }
 
