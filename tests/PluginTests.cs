@@ -117,7 +117,7 @@ public class PluginTests
     {
         Game game = Start("", false, "spawn TreasureChest_meadows 3 0 0", "use 0");
         string path = Directory.GetFiles(Path.Combine(data, "HearthShare", "ledgers"), "*.ledger").Single();
-        File.WriteAllText(path, File.ReadAllText(path).Replace("Coins", "Gold!"));
+        File.AppendAllText(path, " ");
         string changed = File.ReadAllText(path);
         game.Restart();
         game.Run("use 0");
