@@ -125,14 +125,13 @@ namespace HearthShare.Example
             part.AddComponent<MeshRenderer>();
         }
 
-        public ItemDrop.ItemData Give(string name, int count, string key, string value)
+        public void Give(string name, int count, string key, string value)
         {
             GameObject prefab = ZNetScene.instance.GetPrefab(name);
             ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_stack = count;
             if (key != null) item.m_customData[key] = value;
             Player.GetInventory().AddItem(item);
-            return item;
         }
 
         /// <summary>Runs one input line and returns what changed.</summary>

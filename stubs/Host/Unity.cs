@@ -228,9 +228,8 @@ namespace UnityEngine
 
     public sealed class LODGroup : Component
     {
-        LOD[] lods = new LOD[0];
+        public LOD[] lods = new LOD[0];
         public LOD[] GetLODs() { return lods; }
-        public void SetLODs(LOD[] value) { lods = value; }
     }
 
     public sealed class LineRenderer : Renderer
