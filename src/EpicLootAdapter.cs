@@ -130,7 +130,7 @@ namespace HearthShare
                 Version = info.Metadata.Version.ToString();
                 using (FileStream stream = File.OpenRead(assembly.Location))
                 using (SHA256 sha = SHA256.Create()) { Hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""); }
-                EpicLootContract c = EpicLootContract.Resolve(assembly, typeof(Container), typeof(System.Collections.Generic.List<ItemDrop.ItemData>), typeof(UnityEngine.Vector3));
+                EpicLootContract c = EpicLootContract.Resolve(assembly, typeof(Container), typeof(List<ItemDrop.ItemData>), typeof(UnityEngine.Vector3));
                 MethodInfo gate = AccessTools.Method(typeof(EpicLootAdapter), "ServerGate");
                 harmony.Patch(c.NeedsGate, prefix: new HarmonyMethod(gate));
                 patched.Add(new KeyValuePair<MethodBase, MethodInfo>(c.NeedsGate, gate));

@@ -208,7 +208,7 @@ namespace HearthShare
                 throw new InvalidDataException("Invalid sync.");
             var p = new SyncPage { From = r.From };
             // Confirming marks a receipt delivered; ids that are not stored are ignored.
-            var confirm = new System.Collections.Generic.HashSet<string>(r.Confirm);
+            var confirm = new HashSet<string>(r.Confirm);
             if (confirm.Count > 0)
             {
                 var next = Codec.Copy(state);
@@ -348,7 +348,7 @@ namespace HearthShare
                 throw new InvalidDataException("Unsupported ledger.");
             RequireToken(s.World);
             RequireToken(s.Actor);
-            var chests = new System.Collections.Generic.HashSet<string>();
+            var chests = new HashSet<string>();
             foreach (var c in s.Chests)
             {
                 if (c == null) throw new InvalidDataException("Null chest.");
@@ -357,7 +357,7 @@ namespace HearthShare
                 // state.
                 if (!chests.Add(c.Id) || c.Items == null || c.Items.Count > 64)
                     throw new InvalidDataException("Invalid chest.");
-                var stacks = new System.Collections.Generic.HashSet<string>();
+                var stacks = new HashSet<string>();
                 foreach (var x in c.Items)
                 {
                     ValidateStack(x);

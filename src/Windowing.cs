@@ -335,7 +335,7 @@ namespace HearthShare
 
         string Path(Transform t)
         {
-            var s = new System.Collections.Generic.List<string>();
+            var s = new List<string>();
             // The path is relative to this chest; the chest itself gives ".".
             while (t != null && t != transform) { s.Insert(0, t.name); t = t.parent; }
             return s.Count == 0 ? "." : string.Join("/", s);
