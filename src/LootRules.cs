@@ -232,7 +232,7 @@ namespace HearthShare
     [DataContract]
     public sealed class PlayerLedgerState
     {
-        [DataMember] public int Schema = 2;
+        [DataMember] public int Schema = LootLedger.CurrentSchema;
         [DataMember] public string World = "";
         [DataMember] public string Actor = "";
         [DataMember] public long Revision;
